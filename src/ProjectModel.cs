@@ -293,7 +293,7 @@ namespace NuspecSync
             // Contains and grouping match it.
             var project = FoundProjects.ContainsKey(projectFileFullPath) ? FoundProjects[projectFileFullPath] : ReadProjectPackagesAndProjectReferences(projectFileFullPath);
 
-            if (project != null)
+            if (project != null && !FoundProjects.ContainsKey(projectFileFullPath))
             {
                 if (!FoundProjects.ContainsKey(projectFileFullPath))
                 {
@@ -408,7 +408,7 @@ namespace NuspecSync
                 {
                     if (VerboseOutput)
                     {
-                        Console.WriteLine($"  available node {node.Attributes["Include"]}");
+                        Console.WriteLine($"  available node {node.Attributes["Include"]?.Value}");
                     }
 
                     if (string.Equals(node.Attributes["Include"]?.Value ?? "", packageReferenceName, StringComparison.OrdinalIgnoreCase))
@@ -592,7 +592,7 @@ namespace NuspecSync
                             context = new ProjectFileContext()
                             {
                                 Logging = this.Logging,
-                                Environment = new Dictionary<string, string>() { { "SolutionDir", basePath } }
+                                Environment = new Dictionary<string, string>() { { "SolutionDir", basePath + Path.DirectorySeparatorChar } }
                             };
                         }
 
@@ -605,7 +605,57 @@ namespace NuspecSync
                 }
             }
 
+            // Only now are all projects known, so package references are linked to them here.
+            foreach (var package in context?.FoundProjects.Values.SelectMany(p => p.PackageReferences) ?? Enumerable.Empty<PackageReferenceModel>())
+            {
+                package.Project = context.FoundProjects.Values.FirstOrDefault(p => string.Equals(p.Name, package.Name, StringComparison.OrdinalIgnoreCase) || string.Equals(p.PackageId, package.Name, StringComparison.OrdinalIgnoreCase));
+            }
+
             return context;
+        }
+    }
+
+    /// <summary>
+    /// One project read from its .csproj; RequiredVersion is set by the scan when a dependency is
+    /// higher.
+    /// </summary>
+    public class ProjectModel
+    {
+        public string Name { get; set; }
+        public string ProjectFile { get; set; }
+        public string PackageId { get; set; }
+        public string NuspecFile { get; set; }
+        public bool IsPackable { get; set; }
+        public Version Version { get; set; }
+        public Version RequiredVersion { get; set; }
+        public List<PackageReferenceModel> PackageReferences { get; set; }
+        public List<ProjectReferenceModel> ProjectReferences { get; set; }
+    }
+
+    public class PackageReferenceModel
+    {
+        public string Name { get; set; }
+        public string Version { get; set; }
+        public ProjectModel Project { get; set; }
+    }
+
+    public class ProjectReferenceModel
+    {
+        public string Name { get; set; }
+        public string Path { get; set; }
+        public ProjectModel Project { get; set; }
+    }
+
+    /// <summary>
+    /// The part of a .csproj that ReadVersion deserializes.
+    /// </summary>
+    public class Project
+    {
+        public ProjectPropertyGroup PropertyGroup { get; set; }
+
+        public class ProjectPropertyGroup
+        {
+            public string Version { get; set; }
         }
     }
 }
