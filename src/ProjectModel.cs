@@ -295,12 +295,9 @@ namespace NuspecSync
 
             if (project != null && !FoundProjects.ContainsKey(projectFileFullPath))
             {
-                if (!FoundProjects.ContainsKey(projectFileFullPath))
-                {
-                    // Registered before its references are followed, so a cycle back to this path
-                    // returns the stored object instead of reading again.
-                    FoundProjects.Add(projectFileFullPath, project);
-                }
+                // Registered before its references are followed, so a cycle back to this path
+                // returns the stored object instead of reading again.
+                FoundProjects.Add(projectFileFullPath, project);
 
                 if (project.ProjectReferences.Any())
                 {
