@@ -276,7 +276,7 @@ namespace NuspecSync
         public virtual string ReadVersion(string projectFile)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(Project));
-            FileStream fileStream = new FileStream(projectFile, FileMode.Open);
+            using FileStream fileStream = new FileStream(projectFile, FileMode.Open);
             var project = serializer.Deserialize(fileStream) as Project;
 
             return project?.PropertyGroup?.Version;
@@ -388,7 +388,7 @@ namespace NuspecSync
             }
 
             // Each package reference whose name matches a known project gets that project's
-            // current Version, not its RequiredVersion.
+            // RequiredVersion, or its current Version when it was not raised.
             foreach (var packageReferenceName in project.PackageReferences.Select(r => r.Name))
             {
                 if (VerboseOutput)
@@ -427,11 +427,11 @@ namespace NuspecSync
 
                 if (VerboseOutput)
                 {
-                    Console.WriteLine($"attempt to update packagereference {packageReferenceName} to version {projectListElement.Version.ToString()} in {project.ProjectFile}");
+                    Console.WriteLine($"attempt to update packagereference {packageReferenceName} to version {(projectListElement.RequiredVersion ?? projectListElement.Version).ToString()} in {project.ProjectFile}");
                 }
 
                 // Throws when the matching PackageReference has no Version attribute.
-                packageRefereceNode.Attributes["Version"].Value = projectListElement.Version.ToString();
+                packageRefereceNode.Attributes["Version"].Value = (projectListElement.RequiredVersion ?? projectListElement.Version).ToString();
                 counted++;
             }
 
@@ -549,7 +549,7 @@ namespace NuspecSync
 
             var path = Path.GetDirectoryName(solutionFile);
 
-            var proc = new Process()
+            using var proc = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {

@@ -59,7 +59,8 @@ namespace NuspecSync.Tests
         public void Main_RaisesPackageConsumerAndItsPackageReference()
         {
             var dir = WriteSolution(
-                "Consumer/Consumer.csproj", Csproj("0.9.0", "<PackageReference Include=\"Lib\" Version=\"1.0.0\" /><PackageReference Include=\"Newtonsoft.Json\" Version=\"13.0.1\" />"),
+                "Consumer/Consumer.csproj", Csproj("0.9.0", "<PackageReference Include=\"Lib\" Version=\"1.0.0\" /><PackageReference Include=\"Mid\" Version=\"1.0.0\" /><PackageReference Include=\"Newtonsoft.Json\" Version=\"13.0.1\" />"),
+                "Mid/Mid.csproj", Csproj("1.0.0", "<ProjectReference Include=\"../Lib/Lib.csproj\" />"),
                 "Lib/Lib.csproj", Csproj("1.2.0"));
 
             Assert.Equal(0, Program.Main(new[] { Path.Combine(dir, "Demo.slnx") }));
@@ -67,6 +68,8 @@ namespace NuspecSync.Tests
             var consumer = File.ReadAllText(Path.Combine(dir, "Consumer/Consumer.csproj"));
             Assert.Contains("<Version>1.2.0</Version>", consumer);
             Assert.Contains("<PackageReference Include=\"Lib\" Version=\"1.2.0\" />", consumer);
+            // Mid was raised from 1.0.0 in the same run, so the reference follows its new version.
+            Assert.Contains("<PackageReference Include=\"Mid\" Version=\"1.2.0\" />", consumer);
             Assert.Contains("<PackageReference Include=\"Newtonsoft.Json\" Version=\"13.0.1\" />", consumer);
         }
 
