@@ -199,15 +199,15 @@ namespace NuspecSync
         public virtual List<RecursiveScanModel> CreateDependancyThreadsAllProjectsRecursive()
         {
             var threads = new List<RecursiveScanModel>();
-            foreach (var scan in FoundProjects.Values)
+            foreach (var project in FoundProjects.Values)
             {
                 RecursiveScanModel projectThreads = new RecursiveScanModel()
                 {
-                    Parent = scan,
+                    Parent = project,
                     Threads = new List<List<ProjectModel>>()
                 };
                 List<ProjectModel> currentList = new List<ProjectModel>();
-                FillProjectDependencyListRecursive(projectThreads, currentList, scan, 0);
+                FillProjectDependencyListRecursive(projectThreads, currentList, project, 0);
                 threads.Add(projectThreads);
             }
 
