@@ -493,9 +493,8 @@ namespace NuspecSync
             // read project references
             foreach (XmlNode node in root.SelectNodes($"//Project/ItemGroup/ProjectReference"))
             {
-                var nodeValue = node.Attributes["Include"]?.Value;
-                var path = nodeValue;
-                if (string.IsNullOrEmpty(nodeValue))
+                var path = node.Attributes["Include"]?.Value;
+                if (string.IsNullOrEmpty(path))
                 {
                     continue;
                 }
@@ -514,15 +513,13 @@ namespace NuspecSync
             // above.
             foreach (XmlNode node in root.SelectNodes("ItemGroup/PackageReference"))
             {
-                var nodeValue = node.Attributes["Include"]?.Value;
-                var name = nodeValue;
-                if (string.IsNullOrEmpty(nodeValue))
+                var name = node.Attributes["Include"]?.Value;
+                if (string.IsNullOrEmpty(name))
                 {
                     // Falls back to the Update attribute, so centrally updated references are also
                     // followed.
-                    nodeValue = node.Attributes["Update"]?.Value;
-                    name = nodeValue;
-                    if (string.IsNullOrEmpty(nodeValue))
+                    name = node.Attributes["Update"]?.Value;
+                    if (string.IsNullOrEmpty(name))
                     {
                         continue;
                     }
