@@ -258,8 +258,8 @@ namespace NuspecSync
 
             currentList.Add(project);
             var next = new List<ProjectModel>();
-            next.AddRange(project.ProjectReferences.Where(p => p.Project != null).Select(p => p.Project).ToList());
-            next.AddRange(project.PackageReferences.Where(r => r.Project != null).Select(r => r.Project).ToList());
+            next.AddRange(project.ProjectReferences.Where(p => p.Project != null).Select(p => p.Project));
+            next.AddRange(project.PackageReferences.Where(r => r.Project != null).Select(r => r.Project));
             // A leaf closes the chain, so only full root-to-leaf paths become threads.
             if (!next.Any())
             {
@@ -401,7 +401,7 @@ namespace NuspecSync
                 if (projectListElement.Version == null) continue;
 
                 XmlNode packageRefereceNode = null;
-                foreach (XmlNode node in root.SelectNodes("//Project/ItemGroup/PackageReference").Cast<XmlNode>())
+                foreach (XmlNode node in root.SelectNodes("//Project/ItemGroup/PackageReference"))
                 {
                     if (VerboseOutput)
                     {
@@ -427,7 +427,7 @@ namespace NuspecSync
 
                 if (VerboseOutput)
                 {
-                    Console.WriteLine($"attempt to update packagereference {packageReferenceName} to version {(projectListElement.RequiredVersion ?? projectListElement.Version).ToString()} in {project.ProjectFile}");
+                    Console.WriteLine($"attempt to update packagereference {packageReferenceName} to version {projectListElement.RequiredVersion ?? projectListElement.Version} in {project.ProjectFile}");
                 }
 
                 // Throws when the matching PackageReference has no Version attribute.
@@ -491,7 +491,7 @@ namespace NuspecSync
             };
 
             // read project references
-            foreach (XmlNode node in root.SelectNodes($"//Project/ItemGroup/ProjectReference"))
+            foreach (XmlNode node in root.SelectNodes("//Project/ItemGroup/ProjectReference"))
             {
                 var path = node.Attributes["Include"]?.Value;
                 if (string.IsNullOrEmpty(path))
